@@ -59,6 +59,16 @@ internal static class Wfp
         public FWP_VALUE0 conditionValue;
     }
 
+    /// <summary>
+    /// A struct of its own: its pointer aligns it to 8 bytes wherever it is embedded.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct FWP_BYTE_BLOB
+    {
+        public uint size;
+        public IntPtr data;
+    }
+
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     public struct FWPM_PROVIDER0
     {
@@ -66,8 +76,7 @@ internal static class Wfp
         public string name;
         public string description;
         public uint flags;
-        public uint providerDataSize;
-        public IntPtr providerData;
+        public FWP_BYTE_BLOB providerData;
         public string serviceName;
     }
 
@@ -79,8 +88,7 @@ internal static class Wfp
         public string description;
         public uint flags;
         public IntPtr providerKey;
-        public uint providerDataSize;
-        public IntPtr providerData;
+        public FWP_BYTE_BLOB providerData;
         public ushort weight;
     }
 
@@ -96,8 +104,7 @@ internal static class Wfp
         public string description;
         public uint flags;
         public IntPtr providerKey;
-        public uint providerDataSize;
-        public IntPtr providerData;
+        public FWP_BYTE_BLOB providerData;
         public Guid layerKey;
         public Guid subLayerKey;
         public FWP_VALUE0 weight;
