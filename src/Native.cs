@@ -41,13 +41,7 @@ internal static class Native
     [StructLayout(LayoutKind.Sequential)]
     public struct SERVICE_STATUS_PROCESS
     {
-        public uint dwServiceType;
-        public uint dwCurrentState;
-        public uint dwControlsAccepted;
-        public uint dwWin32ExitCode;
-        public uint dwServiceSpecificExitCode;
-        public uint dwCheckPoint;
-        public uint dwWaitHint;
+        public SERVICE_STATUS status;
         public uint dwProcessId;
         public uint dwServiceFlags;
     }
@@ -87,7 +81,7 @@ internal static class Native
                 SERVICE_STATUS_PROCESS st;
                 int needed;
                 if (!QueryServiceStatusEx(svc, SC_STATUS_PROCESS_INFO, out st, Marshal.SizeOf(typeof(SERVICE_STATUS_PROCESS)), out needed)) return 0;
-                return st.dwCurrentState == SERVICE_RUNNING ? st.dwProcessId : 0;
+                return st.status.dwCurrentState == SERVICE_RUNNING ? st.dwProcessId : 0;
             }
             finally { CloseServiceHandle(svc); }
         }
