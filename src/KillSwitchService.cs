@@ -155,8 +155,10 @@ namespace SolsaRo.KillSwitch
                 Process p = Process.Start(psi);
                 try
                 {
-                    p.StandardOutput.ReadToEnd();
-                    p.StandardError.ReadToEnd();
+                    // Drained in the background, so a tool that fills either pipe cannot stall
+                    // before the timed wait below.
+                    p.BeginOutputReadLine();
+                    p.BeginErrorReadLine();
                     if (!p.WaitForExit(90000)) { try { p.Kill(); } catch { } }
                 }
                 finally { if (p != null) p.Dispose(); }

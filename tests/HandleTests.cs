@@ -1,5 +1,8 @@
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Net;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace SolsaRo.KillSwitch.Tests;
@@ -45,8 +48,22 @@ public class HandleTests
     }
 
     [Fact]
-    public void AdaptersNeedsTapctl()
+    public void AdaptersNeedsTapctlAndIsNotStalledByItsOutput()
     {
         Assert.Equal("error tapctl.exe is missing, reinstall SolsaRo VPN", Its.Handle(Service(), "adapters"));
+
+        // A tapctl that writes more error output than a pipe holds and creates no adapter.
+        string engine = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Its.Exe.Location)), "engine");
+        string tapctl = Path.Combine(engine, "tapctl.exe");
+        Directory.CreateDirectory(engine);
+        File.WriteAllText(tapctl, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' x >&2\n");
+        try
+        {
+            Process.Start("chmod", "+x \"" + tapctl + "\"").WaitForExit();
+            Task<string> answer = Task.Run(() => Its.Handle(Service(), "adapters"));
+            Assert.True(answer.Wait(30000), "adapters hangs on tapctl's output");
+            Assert.Equal("error could not create the ovpn-dco adapter", answer.Result);
+        }
+        finally { Directory.Delete(engine, true); }
     }
 }
