@@ -541,10 +541,10 @@ namespace SolsaRo.KillSwitch
                 return 5;
             }
 
-            int vx;
-            using (NamedPipeClientStream p = ConnectVerified(PipeName, Name, "the SolsaRo kill switch service", out vx))
+            int exitCode;
+            using (NamedPipeClientStream p = ConnectVerified(PipeName, Name, "the SolsaRo kill switch service", out exitCode))
             {
-                if (p == null) return vx;
+                if (p == null) return exitCode;
                 try
                 {
                     byte[] data = Encoding.ASCII.GetBytes(line + "\n");
@@ -575,10 +575,10 @@ namespace SolsaRo.KillSwitch
         /// </summary>
         static int CheckIServiceMain()
         {
-            int vx;
-            using (NamedPipeClientStream p = ConnectVerified(@"openvpnSolsaRo\service", "SolsaRoVPNService", "the SolsaRo VPN service", out vx))
+            int exitCode;
+            using (NamedPipeClientStream p = ConnectVerified(@"openvpnSolsaRo\service", "SolsaRoVPNService", "the SolsaRo VPN service", out exitCode))
             {
-                if (p == null) return vx;
+                if (p == null) return exitCode;
                 Console.Out.WriteLine("ok");
                 return 0;
             }
