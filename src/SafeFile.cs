@@ -19,9 +19,9 @@ internal static class SafeFile
         // read only keeps other writers and deleters out while the handle is open.
         var h = Native.CreateFileW(path, access,
             Native.FILE_SHARE_READ,
-            System.IntPtr.Zero, disposition,
+            IntPtr.Zero, disposition,
             Native.FILE_FLAG_OPEN_REPARSE_POINT | Native.FILE_ATTRIBUTE_NORMAL,
-            System.IntPtr.Zero);
+            IntPtr.Zero);
         if (h.IsInvalid)
         {
             // Read before Dispose so no later call can replace the error code.
@@ -43,7 +43,7 @@ internal static class SafeFile
         if ((attrs & (Native.FILE_ATTRIBUTE_DIRECTORY | Native.FILE_ATTRIBUTE_REPARSE_POINT)) != 0 || links != 1)
         {
             h.Dispose();
-            throw new System.IO.IOException("Refusing an unsafe file (link or reparse point): " + Path.GetFileName(path));
+            throw new IOException("Refusing an unsafe file (link or reparse point): " + Path.GetFileName(path));
         }
         return h;
     }

@@ -27,9 +27,9 @@ internal sealed class State
     public int Port;
     public string Proto;
 
-    public static readonly string Dir = System.IO.Path.Combine(
+    public static readonly string Dir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SolsaRo VPN");
-    private static readonly string FilePath = System.IO.Path.Combine(Dir, "killswitch.state");
+    private static readonly string FilePath = Path.Combine(Dir, "killswitch.state");
     private static readonly SecurityIdentifier SystemSid =
         new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
     private static readonly SecurityIdentifier AdminsSid =
